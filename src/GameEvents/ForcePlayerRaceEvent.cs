@@ -1,0 +1,33 @@
+using DarkRift;
+using OverShootGeneralPlugin.Base;
+
+namespace OverShootGeneralPlugin.GameEvents
+{
+    /// <summary>
+    /// Carries a single race id after the base fields. Read and write must stay paired in this
+    /// order.
+    /// </summary>
+    public class ForcePlayerRaceEvent : NetworkObject
+    {
+        public ushort RaceId { get; set; }
+
+        public ForcePlayerRaceEvent() : base() { }
+        public ForcePlayerRaceEvent(ushort ID, ushort raceId) : base(ID)
+        {
+            this.ID = ID;
+            this.RaceId = raceId;
+        }
+
+        public override void Deserialize(DeserializeEvent e)
+        {
+            base.Deserialize(e);
+            this.RaceId = e.Reader.ReadUInt16();
+        }
+
+        public override void Serialize(SerializeEvent e)
+        {
+            base.Serialize(e);
+            e.Writer.Write(this.RaceId);
+        }
+    }
+}

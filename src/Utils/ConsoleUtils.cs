@@ -1,0 +1,13 @@
+namespace OverShootGeneralPlugin.Utils
+{
+    /// <summary>
+    /// Holds no members, so creating an instance has no effect.
+    /// </summary>
+    class ConsoleUtils
+    {
+        public ConsoleUtils()
+        {
+
+        }
+    }
+}
