@@ -3,7 +3,7 @@ using DarkRift;
 using DarkRift.Server;
 using OverShootGeneralPlugin.Base;
 using OverShootGeneralPlugin.GameEvents;
-using OverShootGeneralPlugin.GameEvents.GameTags;
+using static OverShootGeneralPlugin.GameEvents.GameTags;
 using OverShootGeneralPlugin.GameObjects;
 using OverShootGeneralPlugin.Notification;
 

@@ -12,7 +12,6 @@ using OverShootGeneralPlugin.Utils;
 using OverShootGeneralPlugin.GameEvents.Objects;
 using System.Linq;
 using OverShootGeneralPlugin.PlayFabElements;
-using OverShootGeneralPlugin.Implementation.Managers;
 using OverShootGeneralPlugin.GameObjects.Enums;
 using VoicePlugin;
 using OverShootGeneralPlugin.PlayFabElements.Internal;

@@ -8,7 +8,7 @@ using OverShootGeneralPlugin.Base;
 using OverShootGeneralPlugin.GameEvents.Objects;
 using OverShootGeneralPlugin.PlayFabElements;
 using OverShootGeneralPlugin.PlayFabElements.Internal;
-using static OverShootGeneralPlugin.GameEvents.EvenTags;
+using OverShootGeneralPlugin.GameEvents.EvenTags;
 
 namespace OverShootGeneralPlugin.GameObjects
 {
