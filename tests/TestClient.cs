@@ -5,7 +5,9 @@ using System.Net;
 using System.Threading;
 using DarkRift;
 using DarkRift.Client;
+using OverShootGeneralPlugin.Utils;
 using Xunit;
+using static OverShootGeneralPlugin.GameEvents.GameTags;
 
 namespace OverShootGeneralPlugin.Tests
 {
@@ -48,7 +50,7 @@ namespace OverShootGeneralPlugin.Tests
                 }
             };
             client.Connect(IPAddress.Loopback, fixture.Server.Port, fixture.Server.Port, true);
-            using (DarkRiftReader reader = Expect(GameEvents.GameTags.PlayerTags.CONNECT))
+            using (DarkRiftReader reader = Expect(PlayerTags.CONNECT))
             {
                 ID = reader.ReadUInt16();
                 StartTime = reader.ReadUInt64();
@@ -60,22 +62,43 @@ namespace OverShootGeneralPlugin.Tests
         /// </summary>
         public TestClient Identify(string name, string playfabId = null)
         {
-            Send(GameEvents.GameTags.PlayerTags.IDENTIFY, w =>
-            {
-                w.Write(ID); w.Write(playfabId ?? "pf-" + name); w.Write(name);
-                w.Write((ushort)3); w.Write((ushort)4); w.Write((ushort)5); w.Write((ushort)1); w.Write((ushort)2);
-                w.Write(0.5f); w.Write(0.25f); w.Write(1f); w.Write((ushort)0);
-            });
-            Expect(GameEvents.GameTags.PlayerTags.IDENTIFY, r => r.ReadUInt16() == ID);
+            Send(PlayerTags.IDENTIFY, ID, playfabId ?? "pf-" + name, name, (ushort)3, (ushort)4, (ushort)5, (ushort)1, (ushort)2, 0.5f, 0.25f, 1f, (ushort)0);
+            Expect(PlayerTags.IDENTIFY, r => r.ReadUInt16() == ID);
             return this;
         }
 
-        public void Send(ushort tag, Action<DarkRiftWriter> write)
+        /// <summary>
+        /// Sends a message whose body is the values, written as SerializeUtils writes them.
+        /// </summary>
+        public void Send(ushort tag, params object[] values)
         {
-            using (Message message = Message.Create(tag, new Body(write)))
+            using (Message message = Message.Create(tag, new Body(w =>
+            {
+                foreach (object value in values)
+                {
+                    SerializeUtils.WriteArgument(w, value);
+                }
+            })))
             {
                 client.SendMessage(message, SendMode.Reliable);
             }
+        }
+
+        /// <summary>
+        /// Creates a race (level 1, track 2) with this player as master and returns its id.
+        /// </summary>
+        public ushort CreateRace()
+        {
+            Send(PlayerTags.CREATERACE, ID, (ushort)1, (ushort)2);
+            DarkRiftReader reader = Expect(PlayerTags.CREATERACE);
+            reader.ReadUInt16();
+            return reader.ReadUInt16();
+        }
+
+        public void JoinRace(ushort race)
+        {
+            Send(PlayerTags.JOINRACE, ID, race);
+            Expect(PlayerTags.PLAYING_STATUS, r => r.ReadUInt16() == ID);
         }
 
         private static bool Matches(Message message, Func<DarkRiftReader, bool> match)
