@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using DarkRift;
 using Xunit;
 using static OverShootGeneralPlugin.GameEvents.GameTags;
@@ -247,7 +246,7 @@ namespace OverShootGeneralPlugin.Tests
                 TestClient other = nextMaster == b ? c : b;
                 other.Dispose();
                 nextMaster.Expect(PlayerTags.LEAVE_RACE_IMMEDIATE, r => r.ReadUInt16() == next && r.ReadUInt16() == race, 12000);
-                Assert.True(SpinWait.SpinUntil(() => !RaceManager.Instance().RaceExists(race), 1000));
+                TestClient.AssertRaceGone(race);
             }
         }
 

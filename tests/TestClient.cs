@@ -101,6 +101,42 @@ namespace OverShootGeneralPlugin.Tests
             Expect(PlayerTags.PLAYING_STATUS, r => r.ReadUInt16() == ID);
         }
 
+        /// <summary>
+        /// Puts the players into a race of the first one and starts it through READY_TO_START_RACE
+        /// (R8); returns the race id once every player has STARTRACEIMMEDIATE.
+        /// </summary>
+        public static ushort StartRace(params TestClient[] players)
+        {
+            ushort race = players[0].CreateRace();
+            foreach (TestClient player in players.Skip(1))
+            {
+                player.JoinRace(race);
+            }
+            foreach (TestClient player in players)
+            {
+                player.Send(PlayerTags.READY_TO_START_RACE, player.ID, race, player == players[0]);
+            }
+            foreach (TestClient player in players)
+            {
+                player.Expect(MatchTags.STARTRACEIMMEDIATE, r => r.ReadUInt16() == player.ID && r.ReadUInt16() == race);
+            }
+            return race;
+        }
+
+        public static void AssertRaceGone(ushort race)
+        {
+            Assert.True(SpinWait.SpinUntil(() => !RaceManager.Instance().RaceExists(race), 1000), "race " + race + " still exists");
+        }
+
+        /// <summary>
+        /// Waits for a MSG_CALLOUT and checks all its fields.
+        /// </summary>
+        public void ExpectCallout(string title, string message, bool useCode, string parameters, ushort style)
+        {
+            Expect(MessageTags.MSG_CALLOUT, r => r.ReadUInt16() == ID && r.ReadString() == title && r.ReadString() == message
+                && r.ReadUInt16() == style && r.ReadBoolean() == useCode && r.ReadString() == parameters);
+        }
+
         private static bool Matches(Message message, Func<DarkRiftReader, bool> match)
         {
             try
