@@ -142,14 +142,12 @@ namespace OverShootGeneralPlugin.Tests
                 b.Expect(VoicePlugin.VoiceServerPlugin.VOICE_DATA, r => r.ReadString() == "unmuted");
 
                 b.Send(PlayerTags.PLAYER_VOICE_MODE, b.ID, (ushort)3);
-                b.Send(PlayerTags.HEARTHBEAT);
-                b.Expect(PlayerTags.HEARTHBEAT);
+                b.Sync();
                 a.Send(VoicePlugin.VoiceServerPlugin.VOICE_DATA, "mode muted");
                 b.ExpectNone(VoicePlugin.VoiceServerPlugin.VOICE_DATA);
 
                 b.Send(PlayerTags.PLAYER_VOICE_MODE, b.ID, (ushort)1);
-                b.Send(PlayerTags.HEARTHBEAT);
-                b.Expect(PlayerTags.HEARTHBEAT);
+                b.Sync();
                 a.Send(VoicePlugin.VoiceServerPlugin.VOICE_DATA, "other races");
                 b.ExpectNone(VoicePlugin.VoiceServerPlugin.VOICE_DATA);
                 ushort race = a.CreateRace();
@@ -205,8 +203,7 @@ namespace OverShootGeneralPlugin.Tests
             using (TestClient a = new TestClient(fixture).Identify("pinger"))
             {
                 a.Send(PlayerTags.PLAYER_SERVER_LIST, a.ID, (byte)2, (byte)1, true, (ushort)40, (byte)2, true, (ushort)20);
-                a.Send(PlayerTags.HEARTHBEAT);
-                a.Expect(PlayerTags.HEARTHBEAT);
+                a.Sync();
                 GameObjects.RemoteNetworkPlayer player = PlayerManager.Instance().LocatePlayer(a.ID);
                 Assert.Equal(new byte[] { 1, 2 }, player.GetServers().Select(s => s.ServerID).OrderBy(id => id));
                 Assert.Equal(2, player.GetBestServer().ServerID);
@@ -256,8 +253,7 @@ namespace OverShootGeneralPlugin.Tests
             using (TestClient a = new TestClient(fixture).Identify("forced"))
             {
                 a.Send(PlayerTags.FORCE_DISCONNECTION, a.ID);
-                a.Send(PlayerTags.HEARTHBEAT);
-                a.Expect(PlayerTags.HEARTHBEAT);
+                a.Sync();
                 Assert.True(a.Connected);
             }
         }

@@ -427,5 +427,26 @@ namespace OverShootGeneralPlugin.Tests
                 DisposeAll(players);
             }
         }
+
+        [Fact]
+        public void PowerUpsAreNotRelayedBeforeTheStart()
+        {
+            using (TestClient a = new TestClient(fixture).Identify("early-a"))
+            using (TestClient b = new TestClient(fixture).Identify("early-b"))
+            {
+                ushort race = a.CreateRace();
+                b.JoinRace(race);
+                a.Send(RaceTags.POWERUP_CREATE, a.ID, race, (ushort)1, (ushort)1, 0f, 0f, 0f);
+                a.Send(RaceTags.POWERUP_DESTROY, a.ID, race, (ushort)1);
+                a.Send(RaceTags.WEAPON_DESTROY, a.ID, race, (ushort)1);
+                foreach (ushort tag in new[] { RaceTags.POWERUP_CREATE, RaceTags.POWERUP_DESTROY, RaceTags.WEAPON_DESTROY })
+                {
+                    b.ExpectNone(tag);
+                    a.ExpectNone(tag, timeout: 0);
+                }
+                b.Send(PlayerTags.LEAVERACE, b.ID, race);
+                a.Send(PlayerTags.LEAVERACE, a.ID, race);
+            }
+        }
     }
 }

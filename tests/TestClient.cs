@@ -64,7 +64,18 @@ namespace OverShootGeneralPlugin.Tests
         {
             Send(PlayerTags.IDENTIFY, ID, playfabId ?? "pf-" + name, name, (ushort)3, (ushort)4, (ushort)5, (ushort)1, (ushort)2, 0.5f, 0.25f, 1f, (ushort)0);
             Expect(PlayerTags.IDENTIFY, r => r.ReadUInt16() == ID);
+            Sync();
             return this;
+        }
+
+        /// <summary>
+        /// Returns once the server has handled everything this client sent before: its messages
+        /// are handled in order, and HEARTHBEAT is echoed.
+        /// </summary>
+        public void Sync()
+        {
+            Send(PlayerTags.HEARTHBEAT);
+            Expect(PlayerTags.HEARTHBEAT);
         }
 
         /// <summary>
