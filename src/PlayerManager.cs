@@ -665,7 +665,7 @@ namespace OverShootGeneralPlugin {
                     currentPlayer.Disconnected = false;
                 }
                 currentPlayer.PlayfabId = playfabId;
-                currentPlayer.PlayerName = name;
+                currentPlayer.PlayerName = FixDoublePlayerName(client, name);
                 currentPlayer.Level = level;
                 currentPlayer.Character = character;
                 currentPlayer.Vehicle = vehicle;

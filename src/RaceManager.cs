@@ -974,7 +974,7 @@ namespace OverShootGeneralPlugin
                                             {
                                                 foreach (KeyValuePair<IClient, RemoteNetworkPlayer> e in race.GetPlayers())
                                                 {
-                                                    using (Message countDownMessage = Message.Create(MatchTags.STARTRACECOUNTDOWN, new StartRaceCountDownEvent(e.Value.ID, race.ID, (DEFAULT_REPEAT_RACE_DELAY - ((long)TimeUtils.NowInMillisecondsAsInt() - (long)race.GetStartedCountDownTime())) / SECONDS_DIVISOR, true)))
+                                                    using (Message countDownMessage = Message.Create(MatchTags.STARTRACECOUNTDOWN, new StartRaceCountDownEvent(e.Value.ID, race.ID, DEFAULT_REPEAT_RACE_DELAY / SECONDS_DIVISOR, true)))
                                                     {
                                                         e.Key.SendMessage(countDownMessage, SendMode.Reliable);
                                                     }
@@ -1466,7 +1466,7 @@ namespace OverShootGeneralPlugin
 
                                         if (!race.InRace(client))
                                         {
-                                            ushort prevPlayerId = playerId;
+                                            ushort prevPlayerId = player.ID;
 
                                             player.ID = playerId;
                                             player.PlayfabId = playfabId;
@@ -1502,7 +1502,7 @@ namespace OverShootGeneralPlugin
                                         {
                                             if (ServerSideBalanceMode.Individual.Equals(race.GetBalanceMode()) && !IsMaster)
                                             {
-                                                ushort prevPlayerId = playerId;
+                                                ushort prevPlayerId = player.ID;
 
                                                 player.ID = playerId;
                                                 player.PlayfabId = playfabId;

@@ -257,5 +257,20 @@ namespace OverShootGeneralPlugin.Tests
                 Assert.True(a.Connected);
             }
         }
+
+        [Fact]
+        public void ASecondPlayerWithTheSameNameIsToldApart()
+        {
+            using (TestClient a = new TestClient(fixture).Identify("twin"))
+            using (TestClient b = new TestClient(fixture))
+            {
+                b.Send(PlayerTags.IDENTIFY, b.ID, "pf-twin-2", "twin", (ushort)3, (ushort)4, (ushort)5, (ushort)1, (ushort)2, 0.5f, 0.25f, 1f, (ushort)0);
+                b.Expect(PlayerTags.IDENTIFY, r => r.ReadUInt16() == b.ID && r.ReadString() == "pf-twin-2" && r.ReadString() == "twin_1");
+                b.Sync();
+                a.Send(PlayerTags.CHAT_TEXT_MESSAGE, a.ID, (byte)2, "twin_1", "nobody", "which twin");
+                b.Expect(PlayerTags.CHAT_TEXT_MESSAGE, r => r.ReadUInt16() == a.ID && r.ReadByte() == 2 && r.ReadString() == "twin_1");
+                a.ExpectNone(PlayerTags.CHAT_TEXT_MESSAGE);
+            }
+        }
     }
 }

@@ -364,23 +364,52 @@ namespace OverShootGeneralPlugin.Tests
         }
 
         [Fact]
-        public void RepeatBringsThePreviousRaceBackAndCountsDown()
+        public void RepeatBringsThePreviousRaceBackAndCountsDownTheFullDelayEachTime()
         {
             TestClient[] players = Players("again-1", "again-2");
             try
             {
-                ushort race = FinishedRace(players);
-                players[0].Send(PlayerTags.REPEATRACE, players[0].ID, race, (ushort)1, (ushort)2);
-                players[0].Expect(PlayerTags.CREATERACE, r => r.ReadUInt16() == players[0].ID && r.ReadUInt16() == race && r.ReadUInt16() < 6 && !r.ReadBoolean() && r.ReadBoolean());
-                players[1].Expect(PlayerTags.REPEATRACE, r => r.ReadUInt16() == players[0].ID && r.ReadUInt16() == race);
-                players[1].Send(PlayerTags.REPEATRACE, players[1].ID, race, (ushort)1, (ushort)2);
-                players[0].Expect(PlayerTags.JOINRACE, r => r.ReadUInt16() == players[1].ID && r.ReadUInt16() == race);
+                for (int round = 0; round < 2; round++)
+                {
+                    ushort race = FinishedRace(players);
+                    players[0].Send(PlayerTags.REPEATRACE, players[0].ID, race, (ushort)1, (ushort)2);
+                    players[0].Expect(PlayerTags.CREATERACE, r => r.ReadUInt16() == players[0].ID && r.ReadUInt16() == race && r.ReadUInt16() < 6 && !r.ReadBoolean() && r.ReadBoolean());
+                    players[1].Expect(PlayerTags.REPEATRACE, r => r.ReadUInt16() == players[0].ID && r.ReadUInt16() == race);
+                    players[1].Send(PlayerTags.REPEATRACE, players[1].ID, race, (ushort)1, (ushort)2);
+                    players[0].Expect(PlayerTags.JOINRACE, r => r.ReadUInt16() == players[1].ID && r.ReadUInt16() == race);
+                    foreach (TestClient x in players)
+                    {
+                        x.Expect(MatchTags.STARTRACECOUNTDOWN, r => r.ReadUInt16() == x.ID && r.ReadUInt16() == race && r.ReadSingle() == 15f && r.ReadBoolean());
+                    }
+                    players[0].Send(MatchTags.CANCELRACECOUNTDOWN, players[0].ID, race);
+                    players[0].Expect(MatchTags.CANCELRACECOUNTDOWN);
+                    foreach (TestClient x in players)
+                    {
+                        x.Send(PlayerTags.LEAVERACE, x.ID, race);
+                    }
+                    TestClient.AssertRaceGone(race);
+                }
+            }
+            finally
+            {
+                DisposeAll(players);
+            }
+        }
+
+        [Fact]
+        public void AFinisherWhoGaveUpDoesNotHoldBackTheFinishCountdown()
+        {
+            TestClient[] players = Players("quitter", "finisher", "straggler");
+            try
+            {
+                ushort race = TestClient.StartRace(players);
+                players[0].Send(RaceTags.PLAYER_FINISHED, players[0].ID, race, true);
+                players[0].Sync();
+                players[1].Send(RaceTags.PLAYER_FINISHED, players[1].ID, race, false);
                 foreach (TestClient x in players)
                 {
-                    x.Expect(MatchTags.STARTRACECOUNTDOWN, r => r.ReadUInt16() == x.ID && r.ReadUInt16() == race && r.ReadSingle() > 0 && r.ReadBoolean());
+                    x.Expect(RaceTags.FINISH_COUNTDOWN, r => r.ReadUInt16() == x.ID && r.ReadUInt16() == race);
                 }
-                players[0].Send(MatchTags.CANCELRACECOUNTDOWN, players[0].ID, race);
-                players[0].Expect(MatchTags.CANCELRACECOUNTDOWN);
             }
             finally
             {

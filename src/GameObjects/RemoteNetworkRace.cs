@@ -284,8 +284,8 @@ namespace OverShootGeneralPlugin.GameObjects
 
             foreach (RemoteNetworkPlayer rnp in this.GetPlayers().Values)
             {
-                // A human counts here only when both Finished and GivedUp are set.
-                if (rnp.Finished && rnp.GivedUp)
+                // A human counts here only when Finished without having given up.
+                if (rnp.Finished && !rnp.GivedUp)
                 {
                     haveFinished = true;
                     break;
