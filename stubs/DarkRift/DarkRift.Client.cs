@@ -59,38 +59,13 @@ namespace DarkRift.Client
 
         private void ReadLoop()
         {
-            try
-            {
-                Message message;
-                while ((message = Frames.Read(stream)) != null)
-                {
-                    MessageReceived?.Invoke(this, new MessageReceivedEventArgs(message));
-                }
-            }
-            catch (Exception)
-            {
-            }
+            Frames.ReadAll(stream, message => MessageReceived?.Invoke(this, new MessageReceivedEventArgs(message)));
             Disconnect();
         }
 
         public bool SendMessage(Message message, SendMode sendMode)
         {
-            if (ConnectionState != ConnectionState.Connected)
-            {
-                return false;
-            }
-            try
-            {
-                lock (stream)
-                {
-                    Frames.Write(stream, message);
-                }
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return ConnectionState == ConnectionState.Connected && Frames.TryWrite(stream, message);
         }
 
         public void Disconnect()

@@ -147,38 +147,13 @@ namespace DarkRift.Server
 
         internal void ReadLoop()
         {
-            try
-            {
-                Message message;
-                while ((message = Frames.Read(stream)) != null)
-                {
-                    MessageReceived?.Invoke(this, new MessageReceivedEventArgs(this, message));
-                }
-            }
-            catch (Exception)
-            {
-            }
+            Frames.ReadAll(stream, message => MessageReceived?.Invoke(this, new MessageReceivedEventArgs(this, message)));
             Disconnect();
         }
 
         public bool SendMessage(Message message, SendMode sendMode)
         {
-            if (disconnected != 0)
-            {
-                return false;
-            }
-            try
-            {
-                lock (stream)
-                {
-                    Frames.Write(stream, message);
-                }
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return disconnected == 0 && Frames.TryWrite(stream, message);
         }
 
         public bool Disconnect()

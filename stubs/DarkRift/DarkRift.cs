@@ -241,19 +241,51 @@ namespace DarkRift
     /// </summary>
     internal static class Frames
     {
-        internal static void Write(System.IO.Stream stream, Message message)
+        /// <summary>
+        /// Writes one frame; false when the stream is closed.
+        /// </summary>
+        internal static bool TryWrite(System.IO.Stream stream, Message message)
         {
             IMessageBuffer buffer = message.ToBuffer();
             byte[] frame = new byte[4 + buffer.Count];
             System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(frame, buffer.Count);
             Array.Copy(buffer.Buffer, 0, frame, 4, buffer.Count);
-            stream.Write(frame, 0, frame.Length);
+            try
+            {
+                lock (stream)
+                {
+                    stream.Write(frame, 0, frame.Length);
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Hands on each frame read, in order, until the stream closes or breaks.
+        /// </summary>
+        internal static void ReadAll(System.IO.Stream stream, Action<Message> received)
+        {
+            try
+            {
+                Message message;
+                while ((message = Read(stream)) != null)
+                {
+                    received(message);
+                }
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>
         /// Returns null once the other end has closed the stream.
         /// </summary>
-        internal static Message Read(System.IO.Stream stream)
+        private static Message Read(System.IO.Stream stream)
         {
             byte[] length = new byte[4];
             if (!Fill(stream, length))
