@@ -156,43 +156,46 @@ namespace OverShootGeneralPlugin
 
         public void FinishRace(RemoteNetworkRace finishedRace)
         {
-            finishedRace.CancelDelayedTask();
-            finishedRace.CancelFakePlayersTask();
-            finishedRace.FlagAsFinished();
-
-            foreach (RemoteNetworkPlayer e in finishedRace.GetPlayers().Values)
+            lock (Races)
             {
-                if (e.Disconnected)
+                finishedRace.CancelDelayedTask();
+                finishedRace.CancelFakePlayersTask();
+                finishedRace.FlagAsFinished();
+
+                foreach (RemoteNetworkPlayer e in finishedRace.GetPlayers().Values)
                 {
-                    using (Message message = Message.Create(PlayerTags.DISCONNECT, new PlayerDisconnectedEvent(e.ID)))
+                    if (e.Disconnected)
                     {
-                        foreach (RemoteNetworkPlayer target in e.GetFriends(false))
+                        using (Message message = Message.Create(PlayerTags.DISCONNECT, new PlayerDisconnectedEvent(e.ID)))
                         {
-                            target.Client.SendMessage(message, SendMode.Reliable);
+                            foreach (RemoteNetworkPlayer target in e.GetFriends(false))
+                            {
+                                target.Client.SendMessage(message, SendMode.Reliable);
+                            }
                         }
                     }
                 }
-            }
 
-            RemoveDisconnectedPlayers(finishedRace);
+                RemoveDisconnectedPlayers(finishedRace);
 
-            foreach (RemoteNetworkPlayer e in finishedRace.GetPlayers().Values)
-            {
-                if (!e.Disconnected)
+                foreach (RemoteNetworkPlayer e in finishedRace.GetPlayers().Values)
                 {
-                    using (Message message = Message.Create(PlayerTags.LEAVE_RACE_IMMEDIATE, new ForcedLeaveRaceEvent(e.ID, finishedRace.ID)))
+                    if (!e.Disconnected)
                     {
-                        e.Client.SendMessage(message, SendMode.Reliable);
+                        using (Message message = Message.Create(PlayerTags.LEAVE_RACE_IMMEDIATE, new ForcedLeaveRaceEvent(e.ID, finishedRace.ID)))
+                        {
+                            e.Client.SendMessage(message, SendMode.Reliable);
+                        }
                     }
                 }
+
+                FinishRemoteRace(finishedRace);
+
+                finishedRace.Clean();
+
+                Races.Remove(finishedRace.ID);
+                LogMessage(string.Format("Race finished [{0}]", finishedRace.ID));
             }
-
-            FinishRemoteRace(finishedRace);
-
-            finishedRace.Clean();
-
-            Races.Remove(finishedRace.ID);
-            LogMessage(string.Format("Race finished [{0}]", finishedRace.ID));
         }
 
         public void StartRace(RemoteNetworkRace startRace, int delayToStart = DEFAULT_START_RACE_DELAY)
@@ -1727,7 +1730,10 @@ namespace OverShootGeneralPlugin
                                                 RemoveDisconnectedPlayers(race);
                                                 FinishRemoteRace(race);
                                                 race.Clean();
-                                                Races.Remove(race.ID);
+                                                lock (Races)
+                                                {
+                                                    Races.Remove(race.ID);
+                                                }
                                                 LogMessage(string.Format("Race finished [{0}]", race.ID));
                                             }
                                         });
@@ -2129,7 +2135,10 @@ namespace OverShootGeneralPlugin
                         {
                             race.Disconnect();
                             race.Clean();
-                            Races.Remove(race.ID);
+                            lock (Races)
+                            {
+                                Races.Remove(race.ID);
+                            }
                             LogMessage(string.Format("Race finished [{0}]", race.ID));
                         });
                     }
