@@ -2134,6 +2134,7 @@ namespace OverShootGeneralPlugin
                         race.ExecuteDelayedEvent(DEFAULT_FINISH_REMOTE_RACE_DELAY, () =>
                         {
                             race.Disconnect();
+                            RemoveDisconnectedPlayers(race);
                             race.Clean();
                             lock (Races)
                             {

@@ -52,6 +52,7 @@ namespace OverShootGeneralPlugin.Tests
                     Assert.True(x.WaitDisconnected());
                 }
                 TestClient.AssertRaceGone(race);
+                Assert.False(PlayerManager.Instance().PlayerIdExists(a.ID) || PlayerManager.Instance().PlayerIdExists(b.ID));
                 Assert.True(server.Connected);
             }
         }
