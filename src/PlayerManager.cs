@@ -165,8 +165,10 @@ namespace OverShootGeneralPlugin {
                             connectedPlayers.Remove(e.Client);
                         }
                     }
-                    foreach (RemoteNetworkPlayer friend in currentPlayer.GetFriends()) {
-                        friend.RemoveFriend(currentPlayer);
+                    lock (connectedPlayers) {
+                        foreach (RemoteNetworkPlayer friend in currentPlayer.GetFriends()) {
+                            friend.RemoveFriend(currentPlayer);
+                        }
                     }
                     using (Message playerMessage = Message.Create(GameTags.PlayerTags.DISCONNECT, new PlayerDisconnectedEvent(currentPlayer.ID))) {
                         foreach (RemoteNetworkPlayer friend in currentPlayer.GetFriends()) {
@@ -884,12 +886,14 @@ namespace OverShootGeneralPlugin {
         #region Private methods
 
         private void SendPlayerFriendListOnPrivate(RemoteNetworkPlayer player) {
-            foreach (RemoteNetworkPlayer secondPlayer in GetPlayers().Values) {
-                if (!secondPlayer.Equals(player)) {
-                    player.RegisterPlayFabFriend(secondPlayer.PlayfabId);
-                    secondPlayer.RegisterPlayFabFriend(player.PlayfabId);
-                    player.AddFriend(secondPlayer);
-                    secondPlayer.AddFriend(player);
+            lock (connectedPlayers) {
+                foreach (RemoteNetworkPlayer secondPlayer in GetPlayers().Values) {
+                    if (!secondPlayer.Equals(player)) {
+                        player.RegisterPlayFabFriend(secondPlayer.PlayfabId);
+                        secondPlayer.RegisterPlayFabFriend(player.PlayfabId);
+                        player.AddFriend(secondPlayer);
+                        secondPlayer.AddFriend(player);
+                    }
                 }
             }
             foreach (RemoteNetworkPlayer friendPlayer in player.GetFriends(true)) {
