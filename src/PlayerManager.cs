@@ -185,6 +185,7 @@ namespace OverShootGeneralPlugin {
                     }
                     if (currentPlayer.IsIntoRace()) {
                         // Clean player
+                        race = RaceManager.Instance().LocateRace(currentPlayer.RaceId);
                         currentPlayer.Disconnected = true;
                         if (race != null && race.HasConnectedPlayers() && race.HasEnoughtConnectedPlayersToRace()) {
                             if (currentPlayer.IsMaster) {
@@ -261,8 +262,10 @@ namespace OverShootGeneralPlugin {
                     string from = reader.ReadString();
                     string msg = reader.ReadString();
                     if (chatChannel == 0) {
-                        foreach (KeyValuePair<IClient, RemoteNetworkPlayer> kpConnectedPlayer in connectedPlayers) {
-                            kpConnectedPlayer.Key.SendMessage(message, SendMode.Reliable);
+                        lock (connectedPlayers) {
+                            foreach (KeyValuePair<IClient, RemoteNetworkPlayer> kpConnectedPlayer in connectedPlayers) {
+                                kpConnectedPlayer.Key.SendMessage(message, SendMode.Reliable);
+                            }
                         }
                     } else if (chatChannel == 2) {
                         if (PlayerExists(to)) {
@@ -357,7 +360,7 @@ namespace OverShootGeneralPlugin {
                     }
                     IClient[] excludedTargets = connectedPlayer != null && !isMasterEvent ? new IClient[] { client, connectedPlayer.Client } : new IClient[] { client };
                     foreach (IClient conectedClient in GetPlayersOnSameRace(client).Except(excludedTargets)) {
-                        if (connectedPlayer == null || conectedClient.Equals(connectedPlayer)) {
+                        if (connectedPlayer == null || conectedClient.Equals(connectedPlayer.Client)) {
                             conectedClient.SendMessage(message, LocatePlayer(conectedClient).UpdateSendMode);
                         }
                     }
@@ -915,7 +918,7 @@ namespace OverShootGeneralPlugin {
         }
 
         public bool IsPlayerOnRace(RemoteNetworkPlayer player) {
-            return connectedPlayers.Where(p => p.Value.RaceId.Equals(player.RaceId)).Count() > 0;
+            return player.IsIntoRace() && connectedPlayers.Where(p => p.Value.RaceId.Equals(player.RaceId)).Count() > 0;
         }
 
         /// <summary>
@@ -950,7 +953,7 @@ namespace OverShootGeneralPlugin {
         /// <param name="client"></param>
         public IClient GetMasterPlayersRace(IClient client) {
             RemoteNetworkPlayer currentPlayer = connectedPlayers[client];
-            return connectedPlayers.Where(p => p.Value.RaceId.Equals(currentPlayer.RaceId) && currentPlayer.IsMaster).ToDictionary(p => p.Key, p => p.Value).Keys.First();
+            return connectedPlayers.Where(p => p.Value.RaceId.Equals(currentPlayer.RaceId) && p.Value.IsMaster).ToDictionary(p => p.Key, p => p.Value).Keys.First();
         }
 
         public ushort GetNextConnectedPlayerIndexOnRace(ushort raceId) {
@@ -998,7 +1001,7 @@ namespace OverShootGeneralPlugin {
         }
 
         public RemoteNetworkPlayer LocatePlayer(ushort id) {
-            return connectedPlayers.First(x => x.Value.ID.Equals(id)).Value;
+            return connectedPlayers.FirstOrDefault(x => x.Value.ID.Equals(id)).Value;
         }
 
         public bool PlayerExists(string userName) {

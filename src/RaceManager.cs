@@ -293,7 +293,7 @@ namespace OverShootGeneralPlugin
 
 
                     LogMessage(string.Format("Send race start [{0}]", startRace.ID));
-                    startRace.SongId = (ushort)(new Random()).Next(0, GameConstants.TOTAL_OF_SOUNDTRACKS - 1);
+                    startRace.SongId = (ushort)(new Random()).Next(0, GameConstants.TOTAL_OF_SOUNDTRACKS);
 
                     StartRaceImmediately startRaceImmediately = new StartRaceImmediately(0, startRace.ID, startRace.LevelId, startRace.TrackId, startRace.SongId);
                     int missingPlayer = GameConstants.MAX_PLAYERS_PER_RACE - startRace.GetPlayers().Count;
@@ -691,8 +691,8 @@ namespace OverShootGeneralPlugin
                     else
                     {
                         race = new RemoteNetworkRace(GenerateNextRaceId());
-                        race.LevelId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_LEVELS - 1);
-                        race.TrackId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_RACES - 1);
+                        race.LevelId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_LEVELS);
+                        race.TrackId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_RACES);
 
                         race.Casual = true;
 
@@ -779,7 +779,7 @@ namespace OverShootGeneralPlugin
                             {
                                 RemoteNetworkPlayer player = PlayerManager.Instance().LocatePlayer(playerId);
 
-                                if (!player.IsIntoRace())
+                                if (player != null && !player.IsIntoRace())
                                 {
                                     if (!race.IsFull())
                                     {
@@ -888,8 +888,8 @@ namespace OverShootGeneralPlugin
 
                                 if (!exit)
                                 {
-                                    race.LevelId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_LEVELS - 1);
-                                    race.TrackId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_RACES - 1);
+                                    race.LevelId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_LEVELS);
+                                    race.TrackId = (ushort)new System.Random().Next(0, GameConstants.TOTAL_OF_RACES);
 
                                     Races.Add(race.ID, race);
                                     lock (player)
@@ -1069,6 +1069,7 @@ namespace OverShootGeneralPlugin
 
                     Dictionary<IClient, RemoteNetworkPlayer> players = PlayerManager.Instance().GetPlayers();
 
+                    lock (Races)
                     lock (players)
                     {
                         RemoteNetworkPlayer player = PlayerManager.Instance().LocatePlayer(client);
@@ -2205,7 +2206,7 @@ namespace OverShootGeneralPlugin
                         }
                     }
                 }
-                else if (raceId > 0)
+                else if (raceId > 0 && PlayerManager.Instance().PlayerIdExists(playerId))
                 {
                     RemoteNetworkPlayer player = PlayerManager.Instance().LocatePlayer(playerId);
                     using (Message message1 = Message.Create(PlayerTags.FORCE_TO_ABANDON, new ForcePlayerAbandonEvent(player.ID)))
@@ -2513,8 +2514,8 @@ namespace OverShootGeneralPlugin
         {
             string url = "http://checkip.dyndns.org";
             System.Net.WebRequest req = System.Net.WebRequest.Create(url);
-            System.Net.WebResponse resp = req.GetResponse();
-            System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
+            using System.Net.WebResponse resp = req.GetResponse();
+            using System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
             string response = sr.ReadToEnd().Trim();
             string[] responseParts = response.Split(':');
             string addressPart = responseParts[1].Substring(1);
@@ -2526,8 +2527,8 @@ namespace OverShootGeneralPlugin
         {
             string url = "http://checkip.dyndns.org";
             System.Net.WebRequest req = System.Net.WebRequest.Create(url);
-            System.Net.WebResponse resp = req.GetResponse();
-            System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
+            using System.Net.WebResponse resp = req.GetResponse();
+            using System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
             string response = sr.ReadToEnd().Trim();
             string address = response.Trim();
             return address;

@@ -15,6 +15,7 @@ namespace OverShootGeneralPlugin.Tests
     [Collection("server")]
     public class InRaceTests : IDisposable
     {
+        private readonly ServerFixture fixture;
         private readonly TestClient master;
         private readonly TestClient second;
         private readonly TestClient third;
@@ -23,6 +24,7 @@ namespace OverShootGeneralPlugin.Tests
 
         public InRaceTests(ServerFixture fixture)
         {
+            this.fixture = fixture;
             master = new TestClient(fixture).Identify("racer-master");
             second = new TestClient(fixture).Identify("racer-second");
             third = new TestClient(fixture).Identify("racer-third");
@@ -55,6 +57,15 @@ namespace OverShootGeneralPlugin.Tests
         {
             second.Send(PlayerTags.UPDATE, second.ID, race, false, "state");
             ExpectOnlyAt(PlayerTags.UPDATE, r => r.ReadUInt16() == second.ID && r.ReadUInt16() == race && !r.ReadBoolean() && r.ReadString() == "state", master, third);
+
+            // Outside a race, a master update goes only to the lobby player it names.
+            using (TestClient named = new TestClient(fixture).Identify("update-named"))
+            using (TestClient bystander = new TestClient(fixture).Identify("update-bystander"))
+            {
+                outsider.Send(PlayerTags.UPDATE, named.ID, (ushort)0, true, "lobby");
+                named.Expect(PlayerTags.UPDATE, r => r.ReadUInt16() == named.ID);
+                bystander.ExpectNone(PlayerTags.UPDATE);
+            }
         }
 
         [Fact]
@@ -100,6 +111,10 @@ namespace OverShootGeneralPlugin.Tests
         {
             third.Send(PlayerTags.PLAYER_SPEAKING, third.ID, "words");
             ExpectOnlyAt(PlayerTags.PLAYER_SPEAKING, r => r.ReadUInt16() == third.ID && r.ReadString() == "words", master, second);
+
+            // Outside a race, the friends hear it, those in a race too.
+            outsider.Send(PlayerTags.PLAYER_SPEAKING, outsider.ID, "lobby");
+            ExpectOnlyAt(PlayerTags.PLAYER_SPEAKING, r => r.ReadUInt16() == outsider.ID, master, second, third);
         }
 
         [Fact]
