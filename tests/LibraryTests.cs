@@ -55,6 +55,11 @@ namespace OverShootGeneralPlugin.Tests
                 {
                 }
                 Assert.NotEqual(expected, other);
+
+                // Built from the bytes alone, the envelope carries the same message.
+                byte[] body = innerBuffer.Buffer.Take(innerBuffer.Count).ToArray();
+                wire = Message.Create(CryptographicTags.ENCRYPTED_MESSAGE, new EncryptedMessage(clientA, inner.Tag, "bytes", body));
+                Assert.Equal(expected, Embedded(clientA, wire));
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Threading;
+using OverShootGeneralPlugin.GameEvents;
 using OverShootGeneralPlugin.GameObjects;
 using OverShootGeneralPlugin.PlayFabElements;
 using Xunit;
@@ -67,7 +68,8 @@ namespace OverShootGeneralPlugin.Tests
                 RemoteNetworkRace remote = RaceManager.Instance().LocateRace(race);
                 remote.SetRaceServer(new ServerSideAddressEntry { ServerID = 3 });
                 server.Send(RaceTags.PLAYER_RACE_CONNECT, a.ID, race);
-                a.Expect(MatchTags.REMOTE_RACE_JOIN, r => r.ReadUInt16() == a.ID && r.ReadUInt16() == race && r.ReadByte() == 3 && !r.ReadBoolean() && r.ReadBoolean());
+                RaceRemoteJoinEvent join = a.Expect(MatchTags.REMOTE_RACE_JOIN).ReadSerializable<RaceRemoteJoinEvent>();
+                Assert.Equal(new object[] { a.ID, race, (byte)3, false, true }, new object[] { join.ID, join.RaceId, join.ServerId, join.IsMaster, join.Forced });
                 remote.ReleaseRaceServer();
                 a.Send(PlayerTags.LEAVERACE, a.ID, race);
             }

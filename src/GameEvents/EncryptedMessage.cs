@@ -33,6 +33,8 @@ namespace OverShootGeneralPlugin.GameEvents
             this.client = client;
             this.KeyTag = keytag;
             this.MessageBody = message;
+            this.MessageSize = Convert.ToUInt16(message.Length);
+            this.Message = this.BytesToMessage();
         }
 
         public override void Deserialize(DeserializeEvent e)

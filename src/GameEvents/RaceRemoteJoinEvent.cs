@@ -5,8 +5,8 @@ using OverShootGeneralPlugin.Utils;
 namespace OverShootGeneralPlugin.GameEvents
 {
     /// <summary>
-    /// The player id becomes the base ID. Serialize writes four fields but Deserialize reads only
-    /// two, so IsMaster and Forced stay false after reading.
+    /// The player id becomes the base ID. Deserialize reads the four fields in the order Serialize
+    /// writes them.
     /// </summary>
     public class RaceRemoteJoinEvent : NetworkObject
     {
@@ -34,6 +34,8 @@ namespace OverShootGeneralPlugin.GameEvents
             base.Deserialize(e);
             this.RaceId = e.Reader.ReadUInt16();
             this.ServerId = e.Reader.ReadByte();
+            this.IsMaster = e.Reader.ReadBoolean();
+            this.Forced = e.Reader.ReadBoolean();
         }
 
         public override void Serialize(SerializeEvent e)

@@ -37,6 +37,11 @@ namespace OverShootGeneralPlugin.GameObjects
         public override void Deserialize(DeserializeEvent e)
         {
             base.Deserialize(e);
+
+            RaceId = e.Reader.ReadUInt16();
+            IsReady = e.Reader.ReadBoolean();
+            Casual = e.Reader.ReadBoolean();
+            Repeated = e.Reader.ReadBoolean();
         }
 
         public override void Serialize(SerializeEvent e)

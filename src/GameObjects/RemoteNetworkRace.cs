@@ -845,9 +845,8 @@ namespace OverShootGeneralPlugin.GameObjects
                 }
             }
 
-            // Random.Next excludes its upper bound, so the last free entry in the list is never
-            // picked. The fallback is 0 when nothing is free.
-            return used.Count > 0 ? used[this.randomSeed.Next(0, used.Count-1)] : (ushort)0;
+            // The fallback is 0 when nothing is free.
+            return used.Count > 0 ? used[this.randomSeed.Next(0, used.Count)] : (ushort)0;
         }
 
         // Since we have paritial information about AI in many events...
@@ -866,7 +865,7 @@ namespace OverShootGeneralPlugin.GameObjects
                 }
             }
 
-            return used.Count > 0 ? used[this.randomSeed.Next(0, used.Count-1)] : (ushort)0; 
+            return used.Count > 0 ? used[this.randomSeed.Next(0, used.Count)] : (ushort)0; 
         }
 
         // Since we have paritial information about AI in many events...
@@ -887,7 +886,7 @@ namespace OverShootGeneralPlugin.GameObjects
 
             // This throws when no colour slot is free, because there is no empty-list fallback
             // here.
-            int secretColor = GameConstants.AVAIABLE_VEHICLE_COLORS[used[new Random().Next(0, used.Count-1)]];
+            int secretColor = GameConstants.AVAIABLE_VEHICLE_COLORS[used[new Random().Next(0, used.Count)]];
             // The value is read as 0xRRGGBB and each channel is scaled to 0..1. For example,
             // 0xFF8000 gives (1, ~0.502, 0).
             float r = ( (secretColor & 0xff0000) >> 16 ) / 255f;

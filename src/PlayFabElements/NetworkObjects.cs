@@ -38,6 +38,11 @@ namespace OverShootGeneralPlugin.PlayFabElements
         public override void Deserialize(DeserializeEvent e)
         {
             base.Deserialize(e);
+            Found = e.Reader.ReadBoolean();
+            PlayFabID = e.Reader.ReadString();
+            PlayFabUserName = e.Reader.ReadString();
+            PlatformUserName = e.Reader.ReadString();
+            ErrorMessage = e.Reader.ReadString();
         }
 
         public override void Serialize(SerializeEvent e)

@@ -185,13 +185,13 @@ namespace OverShootGeneralPlugin.Utils
 		/// </summary>
 		public string GenerateNameLiteral()
 		{
-			string buildName = nameLetter[(new Random()).Next(0, nameLetter.Length - 1)].ToLower();
+			string buildName = nameLetter[(new Random()).Next(0, nameLetter.Length)].ToLower();
 			while (buildName.Length > 15)
 			{
 				// Waits so the redraw's Random is created on a later tick than the rejected
 				// draw's.
 				Thread.Sleep(5);
-				buildName = nameLetter[(new Random()).Next(0, nameLetter.Length - 1)].ToLower();
+				buildName = nameLetter[(new Random()).Next(0, nameLetter.Length)].ToLower();
 			}
 
 			return buildName;
@@ -208,14 +208,14 @@ namespace OverShootGeneralPlugin.Utils
 			int i = new Random().Next(2, 3);
 			for (int j = 0; j < i; j++)
 			{
-				string nameSelected = nameLetter2[(new Random()).Next(0, nameLetter2.Length - 1)];
+				string nameSelected = nameLetter2[(new Random()).Next(0, nameLetter2.Length)];
 				// Compares against the whole name built so far, ignoring case. It therefore
 				// catches a repeat only while the name holds a single fragment. One redraw is
 				// made, and it is kept even if it matches again.
 				if (nameSelected.ToUpper().Equals(buildName.ToUpper()))
 				{
 					Thread.Sleep(5);
-					nameSelected = nameLetter2[(new Random()).Next(0, nameLetter2.Length - 1)];
+					nameSelected = nameLetter2[(new Random()).Next(0, nameLetter2.Length)];
 				}
 
 				buildName += nameSelected;
