@@ -669,7 +669,6 @@ namespace OverShootGeneralPlugin {
                 if (currentPlayer.Disconnected) { 
                     currentPlayer.Disconnected = false;
                 }
-                currentPlayer.PlayfabId = playfabId;
                 currentPlayer.PlayerName = FixDoublePlayerName(client, name);
                 currentPlayer.Level = level;
                 currentPlayer.Character = character;
@@ -678,6 +677,7 @@ namespace OverShootGeneralPlugin {
                 currentPlayer.SecondaryWeapon = secondaryWeapon;
                 currentPlayer.Color = colorNetwork;
                 currentPlayer.Device = (PlayerDeviceType)deviceType;
+                currentPlayer.PlayfabId = playfabId;
 
                 using (Message playerMessage = Message.Create(GameTags.PlayerTags.IDENTIFY,
                     new PlayerIdentifyEvent(currentPlayer.ID, currentPlayer.PlayfabId, currentPlayer.PlayerName, currentPlayer.Level, currentPlayer.Character, currentPlayer.Vehicle, currentPlayer.PrimaryWeapon, currentPlayer.SecondaryWeapon, currentPlayer.Color))) {
@@ -889,6 +889,7 @@ namespace OverShootGeneralPlugin {
         #region Private methods
 
         private void SendPlayerFriendListOnPrivate(RemoteNetworkPlayer player) {
+            List<RemoteNetworkPlayer> friendPlayers;
             lock (connectedPlayers) {
                 foreach (RemoteNetworkPlayer secondPlayer in GetPlayers().Values) {
                     if (!secondPlayer.Equals(player)) {
@@ -898,8 +899,9 @@ namespace OverShootGeneralPlugin {
                         secondPlayer.AddFriend(player);
                     }
                 }
+                friendPlayers = player.GetFriends(true);
             }
-            foreach (RemoteNetworkPlayer friendPlayer in player.GetFriends(true)) {
+            foreach (RemoteNetworkPlayer friendPlayer in friendPlayers) {
                 if (!string.IsNullOrEmpty(player.PlayfabId) && !string.IsNullOrEmpty(friendPlayer.PlayfabId)) {
                     if (friendPlayer.IsFriend(player.PlayfabId) && player.IsFriend(friendPlayer.PlayfabId)) {
                         using (Message playerMessage = Message.Create(GameTags.PlayerTags.IDENTIFY,
@@ -1037,11 +1039,15 @@ namespace OverShootGeneralPlugin {
         }
 
         public bool PlayFabIdExists(string playfabId) {
-            return connectedPlayers.Where(x => x.Value.PlayfabId.Equals(playfabId)).Count() > 0;
+            lock (connectedPlayers) {
+                return connectedPlayers.Where(x => playfabId.Equals(x.Value.PlayfabId)).Count() > 0;
+            }
         }
 
         public RemoteNetworkPlayer LocatePlayerByPlayFabId(string playfabId) {
-            return connectedPlayers.First(x => x.Value.PlayfabId.Equals(playfabId)).Value;
+            lock (connectedPlayers) {
+                return connectedPlayers.First(x => playfabId.Equals(x.Value.PlayfabId)).Value;
+            }
         }
 
         public IClient LocateClientByPlayFabId(string playfabId) {
@@ -1063,7 +1069,10 @@ namespace OverShootGeneralPlugin {
 
         private string FixDoublePlayerName(IClient client, string name) {
             string newName = name;
-            int sameNameCount = connectedPlayers.Where(x => !x.Key.Equals(client) && x.Value.PlayerName != null && x.Value.PlayerName.ToUpper().Trim().Equals(name.ToUpper().Trim())).Count();
+            int sameNameCount;
+            lock (connectedPlayers) {
+                sameNameCount = connectedPlayers.Where(x => !x.Key.Equals(client) && x.Value.PlayerName != null && x.Value.PlayerName.ToUpper().Trim().Equals(name.ToUpper().Trim())).Count();
+            }
 
             if (sameNameCount > 0) {
                 newName = string.Format("{0}_{1}", name, sameNameCount);
