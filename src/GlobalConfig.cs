@@ -8,10 +8,9 @@ namespace OverShootGeneralPlugin
         {
             get
             {
-                // 4 is PlatformID.Unix, 6 is MacOSX, and 128 is the Unix value older Mono runtimes
-                // report.
-                int platform = (int)Environment.OSVersion.Platform;
-                return platform == 4 || platform == 6 || platform == 128;
+                // 128 is the Unix value older Mono runtimes report.
+                PlatformID platform = Environment.OSVersion.Platform;
+                return platform == PlatformID.Unix || platform == PlatformID.MacOSX || (int)platform == 128;
             }
         }
 
