@@ -992,7 +992,7 @@ namespace OverShootGeneralPlugin
                                             }
                                             else
                                             {
-                                                using (Message countDownMessage = Message.Create(MatchTags.STARTRACECOUNTDOWN, new StartRaceCountDownEvent(player.ID, race.ID, (DEFAULT_REPEAT_RACE_DELAY - ((long)TimeUtils.NowInMillisecondsAsInt() - (long)race.GetStartedCountDownTime())) / SECONDS_DIVISOR, true)))
+                                                using (Message countDownMessage = Message.Create(MatchTags.STARTRACECOUNTDOWN, new StartRaceCountDownEvent(player.ID, race.ID, (DEFAULT_REPEAT_RACE_DELAY - (TimeUtils.NowInMillisecondsAsInt() - race.GetStartedCountDownTime())) / SECONDS_DIVISOR, true)))
                                                 {
                                                     player.Client.SendMessage(countDownMessage, SendMode.Reliable);
                                                 }
@@ -1019,7 +1019,7 @@ namespace OverShootGeneralPlugin
                                             }
                                             else
                                             {
-                                                using (Message countDownMessage = Message.Create(MatchTags.STARTRACECOUNTDOWN, new StartRaceCountDownEvent(player.ID, race.ID, (DEFAULT_REPEAT_RACE_DELAY - ((long)TimeUtils.NowInMillisecondsAsInt() - (long)race.GetStartedCountDownTime())) / SECONDS_DIVISOR, true)))
+                                                using (Message countDownMessage = Message.Create(MatchTags.STARTRACECOUNTDOWN, new StartRaceCountDownEvent(player.ID, race.ID, (DEFAULT_REPEAT_RACE_DELAY - (TimeUtils.NowInMillisecondsAsInt() - race.GetStartedCountDownTime())) / SECONDS_DIVISOR, true)))
                                                 {
                                                     player.Client.SendMessage(countDownMessage, SendMode.Reliable);
                                                 }
@@ -1045,7 +1045,7 @@ namespace OverShootGeneralPlugin
                     }
                     else
                     {
-                        using (Message message1 = Message.Create(PlayerTags.LEAVE_RACE_IMMEDIATE, new ForcedLeaveRaceEvent(client.ID, (ushort)0)))
+                        using (Message message1 = Message.Create(PlayerTags.LEAVE_RACE_IMMEDIATE, new ForcedLeaveRaceEvent(client.ID, 0)))
                         {
                             client.SendMessage(message1, SendMode.Reliable);
                         }
