@@ -30,7 +30,7 @@ namespace OverShootGeneralPlugin
             return instance;
         }
 
-        public void SendCalloutMessage(RemoteNetworkPlayer player, string title, string message, ushort style = 0)
+        public void SendCalloutMessage(RemoteNetworkPlayer player, string title, string message, ushort style = MessageStyles.Default)
         {
             IClient client = PlayerManager.Instance().LocatePlayer(player);
             // A player with no located client gets nothing, and the caller is not told.
@@ -48,7 +48,7 @@ namespace OverShootGeneralPlugin
             }
         }
 
-        public void SendCalloutMessage(RemoteNetworkPlayer player, string title, string message, bool useCode, string parameters = "", ushort style = 0)
+        public void SendCalloutMessage(RemoteNetworkPlayer player, string title, string message, bool useCode, string parameters = "", ushort style = MessageStyles.Default)
         {
             IClient client = PlayerManager.Instance().LocatePlayer(player);
             if (client != null)

@@ -1300,7 +1300,7 @@ namespace OverShootGeneralPlugin
                                     }
 
                                     race.CancelDelayedTask();
-                                    StartRace(race, 10 * 1000);
+                                    StartRace(race, DEFAULT_START_RACE_DELAY);
                                 }
                                 else
                                 {
@@ -1309,7 +1309,7 @@ namespace OverShootGeneralPlugin
                                     {
                                         lock (player)
                                         {
-                                            MessageManager.Instance().SendCalloutMessage(player, "START_RACE", "NOT_ENOUGHT_PLAYERS", true, MinimunOfPlayersPeerRace.ToString(), 2);
+                                            MessageManager.Instance().SendCalloutMessage(player, "START_RACE", "NOT_ENOUGHT_PLAYERS", true, MinimunOfPlayersPeerRace.ToString(), MessageStyles.Error);
                                         }
                                     }
                                 }
@@ -1492,7 +1492,7 @@ namespace OverShootGeneralPlugin
                                         if (allPlayersAreReady)
                                         {
                                             race.CancelDelayedTask();
-                                            StartLocalRace(race, 1 * 1000);
+                                            StartLocalRace(race, DEFAULT_START_REMOTE_RACE_DELAY);
                                         }
                                     }
                                 }

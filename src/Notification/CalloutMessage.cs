@@ -12,7 +12,7 @@ namespace OverShootGeneralPlugin.Notification
         {
         }
 
-        public CalloutMessage(ushort ID, string title, string message, bool useCode, string parameters, ushort style = 0) : base(ID, title, message, useCode, parameters, style)
+        public CalloutMessage(ushort ID, string title, string message, bool useCode, string parameters, ushort style = MessageStyles.Default) : base(ID, title, message, useCode, parameters, style)
         {
         }
         #region

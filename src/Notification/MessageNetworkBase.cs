@@ -22,7 +22,7 @@ namespace OverShootGeneralPlugin.Notification
         /// <summary>
         /// style is 0 when the caller omits it.
         /// </summary>
-        public MessageNetworkBase(ushort ID, string title, string message, bool useCode, string parameters, ushort style = 0) : base(ID)
+        public MessageNetworkBase(ushort ID, string title, string message, bool useCode, string parameters, ushort style = MessageStyles.Default) : base(ID)
         {
             this.ID = ID;
             this.Title = title;
