@@ -113,8 +113,8 @@ namespace OverShootGeneralPlugin.Tests
         }
 
         /// <summary>
-        /// Puts the players into a race of the first one and starts it through READY_TO_START_RACE
-        /// (R8); returns the race id once every player has STARTRACEIMMEDIATE.
+        /// Puts the players into a race of the first one and starts it through READY_TO_START_RACE;
+        /// returns the race id once every player has STARTRACEIMMEDIATE.
         /// </summary>
         public static ushort StartRace(params TestClient[] players)
         {
